@@ -91,7 +91,7 @@ public class SlingBotController : MonoBehaviour
         // 12–27, velocity as three floats at 28–39, the grounded flag at 40 and a double timestamp
         // at 41–48.
         puppetpos = new Vector3(System.BitConverter.ToSingle(data, 0), System.BitConverter.ToSingle(data, 4), System.BitConverter.ToSingle(data, 8));
-        puppetrot = new Quaternion(System.BitConverter.ToSingle(data, 12), System.BitConverter.ToSingle(data, 16), System.BitConverter.ToSingle(data, 20), System.BitConverter.ToSingle(data, 24));
+        puppetrot = new Quaternion(System.BitConverter.ToSingle(data, 16), System.BitConverter.ToSingle(data, 20), System.BitConverter.ToSingle(data, 24), System.BitConverter.ToSingle(data, 12));
         puppetvel = new Vector3(System.BitConverter.ToSingle(data, 28), System.BitConverter.ToSingle(data, 32), System.BitConverter.ToSingle(data, 36));
         puppetonground = System.BitConverter.ToBoolean(data, 40);
         ts = System.BitConverter.ToDouble(data, 41);
