@@ -369,10 +369,10 @@ public class MovingAverage
         sampleAccumulator += newSample;
         samples.Enqueue(newSample);
 
-        if (samples.Count > windowSize)
+        while (samples.Count > windowSize)
         {
-            // Only one old sample is removed per call, so a shrunk windowSize takes several calls
-            // to apply.
+            // Old samples are removed until at most windowSize remain, so a shrunk windowSize
+            // applies at once.
             sampleAccumulator -= samples.Dequeue();
         }
 
