@@ -36,14 +36,14 @@ public static class Ride
         return go;
     }
 
-    static T Hud<T>(string name) where T : Component, new()
+    static T Widget<T>(string name) where T : Component, new()
     {
         return Make(name).AddComponent<T>();
     }
 
     static Button HiddenButton(string name)
     {
-        var button = Hud<Button>(name);
+        var button = Widget<Button>(name);
         button.gameObject.SetActive(false);
         return button;
     }
@@ -91,17 +91,17 @@ public static class Ride
 
         var po = Make("HUD").AddComponent<playerObserver>();
         sbc.po = po;
-        po.Velocity = Hud<Text>("Velocity");
-        po.debugText = sbc.debugText = Hud<Text>("Debug");
-        po.playerScoreText = Hud<Text>("Score");
-        po.speedRecordText = Hud<Text>("SpeedRecord");
-        po.distanceRecordText = Hud<Text>("DistanceRecord");
-        po.comboPointsRecordText = Hud<Text>("ComboRecord");
+        po.Velocity = Widget<Text>("Velocity");
+        po.debugText = sbc.debugText = Widget<Text>("Debug");
+        po.playerScoreText = Widget<Text>("Score");
+        po.speedRecordText = Widget<Text>("SpeedRecord");
+        po.distanceRecordText = Widget<Text>("DistanceRecord");
+        po.comboPointsRecordText = Widget<Text>("ComboRecord");
         po.replayButton = HiddenButton("replay");
         po.replaySpdRecordButton = HiddenButton("speed");
         po.replayDistRecordButton = HiddenButton("distance");
         po.replayComboRecordButton = HiddenButton("combo");
-        po.replaySlider = Hud<Slider>("Slider");
+        po.replaySlider = Widget<Slider>("Slider");
         po.Player = po.board = board;
         po.prb = rb;
         po.sbc = sbc;
