@@ -20,6 +20,13 @@ public class JobTests
 
     static float Flat(Vector3 v) => new Vector3(v.x, 0, v.z).magnitude;
 
+    // A recorded frame's position, rotation (w at 12) and velocity.
+    static Vector3 At(byte[] frame, int offset) =>
+        new Vector3(BitConverter.ToSingle(frame, offset), BitConverter.ToSingle(frame, offset + 4), BitConverter.ToSingle(frame, offset + 8));
+
+    static Quaternion Rotation(byte[] frame) =>
+        new Quaternion(BitConverter.ToSingle(frame, 16), BitConverter.ToSingle(frame, 20), BitConverter.ToSingle(frame, 24), BitConverter.ToSingle(frame, 12));
+
     static playerObserver RideToTheEdge()
     {
         playerObserver po = Ride.Build();
@@ -205,16 +212,14 @@ public class JobTests
 
         Play(po, "0.02 r");
         Assert.True(sbc.isPuppet && sbc.boardrb.isKinematic && !po.recording && !po.replayButton.gameObject.activeSelf);
-        byte[] first = run[0];
-        Assert.True(board.rotation == new Quaternion(BitConverter.ToSingle(first, 16), BitConverter.ToSingle(first, 20), BitConverter.ToSingle(first, 24), BitConverter.ToSingle(first, 12)));
+        Assert.True(board.rotation == Rotation(run[0]));
 
         Play(po, "2");
         byte[] shown = run[run.Length - po.frameData.Count - 1];
-        Assert.True(board.position == new Vector3(BitConverter.ToSingle(shown, 0), BitConverter.ToSingle(shown, 4), BitConverter.ToSingle(shown, 8)));
-        var recorded = new Vector3(BitConverter.ToSingle(shown, 28), BitConverter.ToSingle(shown, 32), BitConverter.ToSingle(shown, 36));
-        Assert.Equal(Mathf.Round(recorded.magnitude * 3.6f) + "km/h", po.Velocity.text);
+        Assert.True(board.position == At(shown, 0));
+        Assert.Equal(Mathf.Round(At(shown, 28).magnitude * 3.6f) + "km/h", po.Velocity.text);
 
-        int frames = 101;
+        int frames = 101; // the R frame and the 100 above
         while (sbc.isPuppet)
         {
             Play(po, "0.02");
@@ -223,8 +228,7 @@ public class JobTests
         Assert.InRange(frames, run.Length - 2, run.Length + 2);
         // The frame recorded as recording returns holds the pose from before the replay.
         byte[] back = po.frameData.Last();
-        Assert.True(pos == new Vector3(BitConverter.ToSingle(back, 0), BitConverter.ToSingle(back, 4), BitConverter.ToSingle(back, 8)));
-        Assert.True(rot == new Quaternion(BitConverter.ToSingle(back, 16), BitConverter.ToSingle(back, 20), BitConverter.ToSingle(back, 24), BitConverter.ToSingle(back, 12)));
+        Assert.True(pos == At(back, 0) && rot == Rotation(back));
         Assert.Equal(run.Skip(1), po.frameData.Take(run.Length - 1));
         Assert.True(po.recording && !sbc.boardrb.isKinematic);
     }
@@ -246,7 +250,7 @@ public class JobTests
             Play(po, "0.02 " + button);
             Assert.True(po.sbc.isPuppet);
             Assert.Equal(frames.Length - 2, clip().Count);
-            Assert.Equal(BitConverter.ToSingle(frames[1], 0), po.board.transform.position.x, 0.001f);
+            Assert.True(Vector3.Distance(At(frames[1], 0), po.board.transform.position) < 0.001f);
             while (po.sbc.isPuppet)
             {
                 Play(po, "0.02");
