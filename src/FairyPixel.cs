@@ -14,10 +14,10 @@ public class FairyPixel : MonoBehaviour
         rb = GetComponent<Rigidbody>();
     }
 
-    void Update()
+    void FixedUpdate()
     {
         // Set by the spawner after Instantiate. It is applied once with a random kick, then zeroed
-        // so later frames only add the upward force.
+        // so later steps only add the upward force.
         if (startVelocity != Vector3.zero)
         {
             rb.AddForce(startVelocity, ForceMode.VelocityChange);

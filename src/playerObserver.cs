@@ -40,6 +40,8 @@ public class playerObserver : MonoBehaviour
 
     public double curTime, spdRecordTime, distRecordTime, comboRecordtime;
     public Queue<byte[]> frameData = new Queue<byte[]>();
+    // Held while frameData changes on the main thread or is copied on a pool thread.
+    public readonly object frameDataLock = new object();
     public Queue<byte[]> spdRecordData = new Queue<byte[]>();
     public Queue<byte[]> distRecordData = new Queue<byte[]>();
     public Queue<byte[]> comboRecordData = new Queue<byte[]>();
@@ -76,21 +78,30 @@ public class playerObserver : MonoBehaviour
     void snapSpdRecData()
     {
         Thread.Sleep(5000);
-        spdRecordData = new Queue<byte[]>(frameData.ToArray());
+        lock (frameDataLock)
+        {
+            spdRecordData = new Queue<byte[]>(frameData.ToArray());
+        }
         spdRecordTime = curTime;
     }
 
     void snapDistRecData()
     {
         Thread.Sleep(5000);
-        distRecordData = new Queue<byte[]>(frameData.ToArray());
+        lock (frameDataLock)
+        {
+            distRecordData = new Queue<byte[]>(frameData.ToArray());
+        }
         distRecordTime = curTime;
     }
 
     void snapComboRecData()
     {
         Thread.Sleep(5000);
-        comboRecordData = new Queue<byte[]>(frameData.ToArray());
+        lock (frameDataLock)
+        {
+            comboRecordData = new Queue<byte[]>(frameData.ToArray());
+        }
         comboRecordtime = curTime;
     }
 
@@ -291,7 +302,10 @@ public class playerObserver : MonoBehaviour
             // recordFrames - 1. The replay button appears once the buffer is full.
             if (frameCount >= recordFrames)
             {
-                frameData.Dequeue();
+                lock (frameDataLock)
+                {
+                    frameData.Dequeue();
+                }
                 if (replayButton.gameObject.activeSelf == false)
                 {
                     replayButton.gameObject.SetActive(true);
@@ -342,7 +356,10 @@ public class playerObserver : MonoBehaviour
 
         Buffer.BlockCopy(BitConverter.GetBytes(curTime), 0, frameBytes, 41, 8);
 
-        frameData.Enqueue(frameBytes);
+        lock (frameDataLock)
+        {
+            frameData.Enqueue(frameBytes);
+        }
     }
 
     public void EndGame()

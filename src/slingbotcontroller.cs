@@ -72,7 +72,10 @@ public class SlingBotController : MonoBehaviour
         {
             case 0:
                 replayBackup = po.frameData.ToArray();
-                data = po.frameData.Dequeue();
+                lock (po.frameDataLock)
+                {
+                    data = po.frameData.Dequeue();
+                }
                 break;
             case 1:
                 replayBackup = po.spdRecordData.ToArray();
@@ -113,7 +116,7 @@ public class SlingBotController : MonoBehaviour
         {
             // read inputs
             j = UnityStandardAssets.CrossPlatformInput.CrossPlatformInputManager.GetButtonDown("Jump");
-            if (m_Jump && m_IsGrounded)
+            if (m_Jump && !m_IsGrounded)
             {
                 m_Jump = false;
             }
@@ -158,7 +161,10 @@ public class SlingBotController : MonoBehaviour
                 switch (replayType)
                 {
                     case 0:
-                        data = po.frameData.Dequeue();
+                        lock (po.frameDataLock)
+                        {
+                            data = po.frameData.Dequeue();
+                        }
                         break;
                     case 1:
                         data = po.spdRecordData.Dequeue();
@@ -298,9 +304,9 @@ public class SlingBotController : MonoBehaviour
                 }
                 boardrb.velocity = boardrb.transform.up * jumpForce + boardrb.velocity;
                 m_IsGrounded = false;
-                m_Jump = false;
             }
             UpdateAnimator(m_Move, m_Jump);
+            m_Jump = false;
         }
         else
         {

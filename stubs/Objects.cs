@@ -162,8 +162,9 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>
         /// One frame: Start on each new behaviour, FixedUpdate on all, one physics step, then Update.
+        /// A frame shorter than the step, as at a high frame rate, runs no FixedUpdate or step.
         /// </summary>
-        public static void Frame()
+        public static void Frame(bool fixedStep = true)
         {
             List<MonoBehaviour> behaviours = Active<MonoBehaviour>().ToList();
             foreach (MonoBehaviour b in behaviours.Where(b => !b.started))
@@ -171,11 +172,14 @@ namespace UnityEngine.SceneManagement
                 b.started = true;
                 Call(b, "Start");
             }
-            foreach (MonoBehaviour b in behaviours.Where(b => b.gameObject.activeSelf))
+            foreach (MonoBehaviour b in behaviours.Where(b => fixedStep && b.gameObject.activeSelf))
             {
                 Call(b, "FixedUpdate");
             }
-            Physics.Simulate(Time.deltaTime);
+            if (fixedStep)
+            {
+                Physics.Simulate(Time.deltaTime);
+            }
             foreach (MonoBehaviour b in behaviours.Where(b => b.gameObject.activeSelf))
             {
                 Call(b, "Update");

@@ -94,6 +94,14 @@ public class JobTests
         Play(po, "0.02");
         Assert.Equal(speed / 2, po.prb.velocity.y, 0.25f);
 
+        // Pressed in a frame that runs no physics step, the jump still comes at the next step.
+        Play(po, "0.4 Vertical=1");
+        UnityStandardAssets.CrossPlatformInput.CrossPlatformInputManager.SetButtonDown("Jump");
+        SceneManager.Frame(false);
+        SceneManager.Frame(false);
+        Play(po, "0.02");
+        Assert.False(po.sbc.m_IsGrounded);
+
         Play(po, "3 Vertical=1");
         Play(po, "0.02 Jump");
         Assert.True(po.prb.velocity.magnitude > 20);
