@@ -172,12 +172,12 @@ namespace UnityEngine.SceneManagement
                 b.started = true;
                 Call(b, "Start");
             }
-            foreach (MonoBehaviour b in behaviours.Where(b => fixedStep && b.gameObject.activeSelf))
-            {
-                Call(b, "FixedUpdate");
-            }
             if (fixedStep)
             {
+                foreach (MonoBehaviour b in behaviours.Where(b => b.gameObject.activeSelf))
+                {
+                    Call(b, "FixedUpdate");
+                }
                 Physics.Simulate(Time.deltaTime);
             }
             foreach (MonoBehaviour b in behaviours.Where(b => b.gameObject.activeSelf))
