@@ -13,7 +13,7 @@ public class SlingBotController : MonoBehaviour
     public bool turning;
     public bool flipping;
     Vector3 m_Move;
-    bool m_Jump, j;
+    bool m_Jump, jumpPressed;
     public bool isPuppet = false;
     public playerObserver po;
     public Vector3 posAtReplay = Vector3.zero;
@@ -115,12 +115,12 @@ public class SlingBotController : MonoBehaviour
         if (!isPuppet)
         {
             // read inputs
-            j = UnityStandardAssets.CrossPlatformInput.CrossPlatformInputManager.GetButtonDown("Jump");
+            jumpPressed = UnityStandardAssets.CrossPlatformInput.CrossPlatformInputManager.GetButtonDown("Jump");
             if (m_Jump && !m_IsGrounded)
             {
                 m_Jump = false;
             }
-            if (j && !m_Jump && m_IsGrounded)
+            if (jumpPressed && !m_Jump && m_IsGrounded)
             {
                 m_Jump = true;
             }
