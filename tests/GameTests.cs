@@ -10,9 +10,9 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// One test a job of ../shared/JOBS.md, through the scene that the example builds and the player's input lines.
+/// One test for each thing the game does, through the scene that the example builds and the player's input lines.
 /// </summary>
-public class JobTests
+public class GameTests
 {
     static void Play(playerObserver po, string line) => Ride.Play(po, line, false);
 
